@@ -169,9 +169,9 @@ namespace NorriRel
 			stream.Close();
 			reader.Close();
 
-			// Expected fields: 0 symbol, 1 price, 2 date, 3 time, 4 name. A name containing a
-			// comma gets split, so part 4 holds only its first piece.
-			var parts = str.Split(",".ToCharArray());
+			// Expected fields: 0 symbol, 1 price, 2 date, 3 time, 4 name. The name comes last, so
+			// splitting into five parts keeps a comma in it.
+			var parts = str.Split(",".ToCharArray(), 5);
 			switch (ic.Trim().ToUpper())
 			{
 				case "PRICE":
