@@ -66,6 +66,27 @@ namespace NorriRel
 			Registry.ClassesRoot.DeleteSubKey(ClsIdKeyName + "Programmable");
 			Registry.ClassesRoot.DeleteSubKeyTree(ClsIdKeyName + "InprocServer32");
 			Registry.LocalMachine.DeleteSubKey(ExcelAddInKeyName);
+
+			// Removes the add-in's OPEN entry; the last one fills its slot, as Excel stops at a gap.
+			using (var options = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\12.0\Excel\Options", true))
+			{
+				string ours = null, last = null;
+				for (int valueNum = 0; options != null; valueNum++)
+				{
+					var valueName = "OPEN" + ((valueNum > 0) ? valueNum.ToString() : "");
+					var value = options.GetValue(valueName) as string;
+					if (value == null)
+						break;
+					if (value.Contains(TypeProgId))
+						ours = valueName;
+					last = valueName;
+				}
+				if (ours != null)
+				{
+					options.SetValue(ours, options.GetValue(last));
+					options.DeleteValue(last);
+				}
+			}
 		}
 
 		private static void UpdateAddInManager(string typeProgId)
@@ -162,12 +183,11 @@ namespace NorriRel
 			if (string.IsNullOrEmpty(ticker) || string.IsNullOrEmpty(ic))
 				throw new Exception();
 
-			var wc = new System.Net.WebClient();
-			var stream = wc.OpenRead("http://download.finance.yahoo.com/d/quotes.csv?s=" + ticker.Trim() + "&f=sl1d1t1n");
-			var reader = new System.IO.StreamReader(stream);
-			var str = reader.ReadToEnd();
-			stream.Close();
-			reader.Close();
+			string str;
+			using (var wc = new System.Net.WebClient())
+			using (var stream = wc.OpenRead("http://download.finance.yahoo.com/d/quotes.csv?s=" + Uri.EscapeDataString(ticker.Trim()) + "&f=sl1d1t1n"))
+			using (var reader = new System.IO.StreamReader(stream))
+				str = reader.ReadToEnd();
 
 			// Expected fields: 0 symbol, 1 price, 2 date, 3 time, 4 name. The name comes last, so
 			// splitting into five parts keeps a comma in it.

@@ -42,6 +42,7 @@ namespace NorriRel.Tests
 				Assert.Null(roots[0].OpenSubKey(Functions.ClsIdKeyName + "Programmable"));
 				Assert.Null(roots[0].OpenSubKey(Functions.ClsIdKeyName + "InprocServer32"));
 				Assert.Null(roots[1].OpenSubKey(Functions.ExcelAddInKeyName));
+				Assert.Equal(slot, FreeSlot());
 			}
 			finally
 			{

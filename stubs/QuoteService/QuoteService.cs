@@ -35,7 +35,6 @@ namespace NorriRel.Stubs
 			var context = listener.EndGetContext(result);
 			listener.BeginGetContext(Answer, listener);
 
-			// Rows: symbol, last price, date, time, name; the name is last and may hold a comma.
 			var query = context.Request.QueryString;
 			var ticker = (query["s"] ?? "").ToUpper();
 			var row = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "quotes.csv"))
@@ -46,7 +45,7 @@ namespace NorriRel.Stubs
 				response.StatusCode = 404;
 			else
 			{
-				// Fields in f's order: s symbol, l1 last price, d1 date, t1 time, n name; text quoted.
+				// Fields in f's order: s symbol, l1 last price, d1 date, t1 time, n name (last, may hold a comma); text quoted.
 				var codes = new[] { "s", "l1", "d1", "t1", "n" };
 				var fields = Regex.Matches(query["f"] ?? "", "[a-z][0-9]?").Cast<Match>()
 					.Select(m => Array.IndexOf(codes, m.Value))
