@@ -199,8 +199,7 @@ namespace NorriRel
 				case "NAME":
 					return parts[4].Replace("\"", "").Replace("\r", "").Replace("\n", "");
 				case "DATE":
-					DateTime dt = Convert.ToDateTime(parts[2].Trim(@"""".ToCharArray()), System.Globalization.CultureInfo.InvariantCulture);
-					return dt.ToShortDateString();
+					return Convert.ToDateTime(parts[2].Trim(@"""".ToCharArray()), System.Globalization.CultureInfo.InvariantCulture).ToShortDateString();
 				case "TIME":
 					return Convert.ToDateTime(parts[3].Trim(@"""".ToCharArray()), System.Globalization.CultureInfo.InvariantCulture).ToShortTimeString();
 			}
